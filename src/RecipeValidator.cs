@@ -303,14 +303,14 @@ public sealed class RecipeValidator : IRecipeValidator
     {
         string path = null;
 
-        if (script.StartsWith("text('", StringComparison.Ordinal) &&
+        if (script.Length >= 8 && script.StartsWith("text('", StringComparison.Ordinal) &&
             script.EndsWith("')", StringComparison.Ordinal))
         {
             // Slices off the six characters of "text('" and the two of "')"; "text('a.txt')"
             // yields "a.txt", and "text('')" yields an empty path, reported as unsupported below.
             path = script[6..^2];
         }
-        else if (script.StartsWith("base64('", StringComparison.Ordinal) &&
+        else if (script.Length >= 10 && script.StartsWith("base64('", StringComparison.Ordinal) &&
             script.EndsWith("')", StringComparison.Ordinal))
         {
             // Slices off the eight characters of "base64('" and the two of "')";

@@ -119,16 +119,16 @@ public sealed class RecipeValidatorTests : IDisposable
             """
             { "steps": [ { "name": "Content", "Items": [ "[js: uuid()]", { "Id": "[js: uuid()]" } ],
               "Text": "[file:text('a.txt')]", "Data": "[file:base64('a.txt')]", "Missing": "[file:text('recipe.json')]",
-              "Empty": "[file:text('')]", "Other": "[file:read('a.txt')]" } ] }
+              "Empty": "[file:text('')]", "Other": "[file:read('a.txt')]", "Quote": "[file:text(')]", "Quote64": "[file:base64(')]" } ] }
             """,
             [new Handler("Content")],
             basePath: "files");
 
         Assert.Equal(
-            ["file-not-found", "file-script-invalid", "file-script-invalid", "scripts-not-evaluated"],
+            ["file-not-found", "file-script-invalid", "file-script-invalid", "file-script-invalid", "file-script-invalid", "scripts-not-evaluated"],
             result.Findings.Select(finding => finding.Code));
         Assert.Contains("2 script", result.Findings[^1].Message);
-        Assert.Equal(3, result.ErrorCount);
+        Assert.Equal(5, result.ErrorCount);
     }
 
     [Fact]
